@@ -25,7 +25,7 @@ namespace Lannovia.Gartetec.Site.Data{
 			arrParams[4] = new SqlParameter("@siteName", SqlDbType.VarChar, 255);
 			arrParams[5] = new SqlParameter("@description", SqlDbType.VarChar, 400);
 			arrParams[6] = new SqlParameter("@siteAddress", SqlDbType.VarChar, 255);
-			arrParams[7] = new SqlParameter("@siteLevele", SqlDbType.Int);
+			arrParams[7] = new SqlParameter("@siteLevel", SqlDbType.Int);
 			arrParams[8] = new SqlParameter("@siteMark", SqlDbType.Int);
 			arrParams[9] = new SqlParameter("@siteStatus", SqlDbType.Int);
 			arrParams[10] = new SqlParameter("@siteState", SqlDbType.VarChar, 255);
