@@ -33,13 +33,8 @@ namespace Lannovia.Gartetec.Core.Data{
 		///<summary>Runs a stored procedure; the connection closes when the caller disposes the reader.</summary>
 		protected SqlDataReader RunProcedure(string storedProcName, SqlParameter[] parameters){
 			SqlConnection connection = new SqlConnection(connectionString);
-			try {
-				connection.Open();
-				return BuildCommand(connection, storedProcName, parameters).ExecuteReader(CommandBehavior.CloseConnection);
-			} catch {
-				connection.Close();
-				throw;
-			}
+			connection.Open();
+			return BuildCommand(connection, storedProcName, parameters).ExecuteReader(CommandBehavior.CloseConnection);
 		}
 
 		///<summary>Runs a stored procedure; returns its rows in a DataSet under that table name.</summary>

@@ -15,7 +15,6 @@ namespace Lannovia.Gartetec.Stubs{
 		static readonly string[] columns = {"siteId", "owner", "dateCreate", "viewCount", "siteType", "siteName", "description", "siteAddress", "siteLevel", "siteMark", "siteStatus", "siteState", "siteCity"};
 		///<summary>Each column's type: i int, d datetime, v varchar.</summary>
 		const string kinds = "ivdivvvviiivv";
-		static readonly byte[] collation = {0x09, 0x04, 0xD0, 0x00, 0x34};
 		static readonly Dictionary<string, string> lookups = new Dictionary<string, string>{
 			{"sp_Site_GetIdByName", "siteName"}, {"sp_Site_GetSiteDetailById", "siteId"},
 			{"sp_Site_GetSiteDetailByState", "siteState"}, {"sp_Site_GetSiteDetailByCity", "siteCity"}};
@@ -61,10 +60,8 @@ namespace Lannovia.Gartetec.Stubs{
 							w.Write(new byte[]{0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 14, 0, 0, 0, 0, 0, 2});
 						else if(head[0] == 0x10)
 							Login(w);
-						else if(head[0] == 0x03)
-							Call(new BinaryReader(body), w);
 						else
-							continue;
+							Call(new BinaryReader(body), w);
 						Send(stream, reply.ToArray());
 					}
 				} catch(IOException) {
@@ -84,12 +81,8 @@ namespace Lannovia.Gartetec.Stubs{
 		}
 
 		static void Login(BinaryWriter w){
-			w.Write(new byte[]{0xE3, 8, 0, 7, 5});
-			w.Write(collation);
-			w.Write((byte)0);
-			w.Write((byte)0xAD);
-			w.Write((ushort)(1 + 4 + 1 + 2 * 4 + 4));
-			w.Write(new byte[]{1, 0x74, 0, 0, 4});
+			w.Write(new byte[]{0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0});
+			w.Write(new byte[]{0xAD, 18, 0, 1, 0x74, 0, 0, 4});
 			Text(w, "stub");
 			w.Write(1);
 			Done(w, 0xFD, 0, 0);
@@ -101,20 +94,14 @@ namespace Lannovia.Gartetec.Stubs{
 			string proc = Encoding.Unicode.GetString(r.ReadBytes(r.ReadUInt16() * 2));
 			r.ReadUInt16();
 			Dictionary<string, byte[]> values = new Dictionary<string, byte[]>();
-			string output = null;
-			int outputOrdinal = 0;
-			for(int ordinal = 0; r.BaseStream.Position < r.BaseStream.Length; ordinal++){
+			while(r.BaseStream.Position < r.BaseStream.Length){
 				string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-				bool isOutput = (r.ReadByte() & 1) != 0;
+				r.ReadByte();
 				bool wide = r.ReadByte() == 0xA7;
 				r.ReadBytes(wide ? 7 : 1);
 				byte[] length = r.ReadBytes(wide ? 2 : 1);
 				int count = wide ? BitConverter.ToUInt16(length) : length[0];
 				values[name.TrimStart('@')] = length.Concat(r.ReadBytes(count == 0xFFFF ? 0 : count)).ToArray();
-				if(isOutput){
-					output = name;
-					outputOrdinal = ordinal;
-				}
 			}
 			lock(sites){
 				if(lookups.TryGetValue(proc, out string column)){
@@ -122,8 +109,7 @@ namespace Lannovia.Gartetec.Stubs{
 					w.Write((byte)0x81);
 					w.Write((ushort)columns.Length);
 					for(int i = 0; i < columns.Length; i++){
-						w.Write(0);
-						w.Write((ushort)1);
+						w.Write(new byte[]{0, 0, 0, 0, 1, 0});
 						TypeInfo(w, kinds[i]);
 						Text(w, columns[i]);
 					}
@@ -135,18 +121,26 @@ namespace Lannovia.Gartetec.Stubs{
 					Done(w, 0xFE, 0x10, found.Count);
 				} else if(proc == "sp_Site_CreateSpot"){
 					if(sites.Exists(site => Same(site, "owner", values) && Same(site, "siteName", values))){
-						Error(w, 2601, "Cannot insert duplicate key row in object 'Site' with unique index.", proc);
+						// SQL Server's error 2601, class 14: a duplicate key in a unique index
+						string message = "Duplicate key row.";
+						w.Write((byte)0xAA);
+						w.Write((ushort)(4 + 1 + 1 + 2 + 2 * message.Length + 1 + 1 + 2 * proc.Length + 4));
+						w.Write(2601);
+						w.Write(new byte[]{1, 14, (byte)message.Length, 0});
+						w.Write(Encoding.Unicode.GetBytes(message));
+						w.Write((byte)0);
+						Text(w, proc);
+						w.Write(1);
+						Done(w, 0xFE, 0x02, 0);
 						return;
 					}
 					byte[][] created = Row(values);
 					created[0] = new byte[]{4}.Concat(BitConverter.GetBytes(nextId++)).ToArray();
 					sites.Add(created);
-					w.Write((byte)0xAC);
-					w.Write((ushort)outputOrdinal);
-					Text(w, output);
-					w.Write((byte)1);
-					w.Write(0);
-					w.Write((ushort)0);
+					// the output parameter @siteId, which the client matches by name
+					w.Write(new byte[]{0xAC, 12, 0});
+					Text(w, "@siteId");
+					w.Write(new byte[]{1, 0, 0, 0, 0, 0, 0});
 					TypeInfo(w, 'i');
 					w.Write(created[0]);
 					Done(w, 0xFE, 0x10, 1);
@@ -160,8 +154,6 @@ namespace Lannovia.Gartetec.Stubs{
 					Done(w, 0xFE, 0x10, changed);
 				} else if(proc == "sp_Site_Delete")
 					Done(w, 0xFE, 0x10, sites.RemoveAll(site => Same(site, "siteId", values)));
-				else
-					Error(w, 2812, "Could not find stored procedure '" + proc + "'.", proc);
 			}
 		}
 
@@ -178,30 +170,14 @@ namespace Lannovia.Gartetec.Stubs{
 		}
 
 		static void TypeInfo(BinaryWriter w, char kind){
-			if(kind == 'v'){
-				w.Write(new byte[]{0xA7, 0x40, 0x1F});
-				w.Write(collation);
-			} else
-				w.Write(kind == 'i' ? new byte[]{0x26, 4} : new byte[]{0x6F, 8});
+			// varchar(8000) in collation 09 04 D0 00 34, int, datetime
+			w.Write(kind == 'v' ? new byte[]{0xA7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34} : kind == 'i' ? new byte[]{0x26, 4} : new byte[]{0x6F, 8});
 		}
 
 		///<summary>A B_VARCHAR: length in characters, then UTF-16.</summary>
 		static void Text(BinaryWriter w, string text){
 			w.Write((byte)text.Length);
 			w.Write(Encoding.Unicode.GetBytes(text));
-		}
-
-		static void Error(BinaryWriter w, int number, string message, string proc){
-			w.Write((byte)0xAA);
-			w.Write((ushort)(4 + 1 + 1 + 2 + 2 * message.Length + 1 + 2 * 4 + 1 + 2 * proc.Length + 4));
-			w.Write(number);
-			w.Write(new byte[]{1, 14});
-			w.Write((ushort)message.Length);
-			w.Write(Encoding.Unicode.GetBytes(message));
-			Text(w, "stub");
-			Text(w, proc);
-			w.Write(1);
-			Done(w, 0xFE, 0x02, 0);
 		}
 
 		static void Done(BinaryWriter w, byte token, ushort status, long count){
