@@ -137,7 +137,7 @@ namespace Lannovia.Gartetec.Stubs{
 					byte[][] created = Row(values);
 					created[0] = new byte[]{4}.Concat(BitConverter.GetBytes(nextId++)).ToArray();
 					sites.Add(created);
-					// the output parameter @siteId, which the client matches by name
+					// the output parameter @siteId, matched by name
 					w.Write(new byte[]{0xAC, 12, 0});
 					Text(w, "@siteId");
 					w.Write(new byte[]{1, 0, 0, 0, 0, 0, 0});
