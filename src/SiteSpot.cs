@@ -133,7 +133,7 @@ namespace Lannovia.Gartetec.Site.Data{
 			arrParams[2] = new SqlParameter("@viewCount", SqlDbType.Int);
 			arrParams[3] = new SqlParameter("@siteType", SqlDbType.VarChar, 255);
 			arrParams[4] = new SqlParameter("@siteName", SqlDbType.VarChar, 255);
-			arrParams[5] = new SqlParameter("@description", SqlDbType.VarChar, 255);
+			arrParams[5] = new SqlParameter("@description", SqlDbType.VarChar, 400);
 			arrParams[6] = new SqlParameter("@siteAddress", SqlDbType.VarChar, 255);
 			arrParams[7] = new SqlParameter("@siteLevel", SqlDbType.Int);
 			arrParams[8] = new SqlParameter("@siteMark", SqlDbType.Int);

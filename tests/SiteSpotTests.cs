@@ -43,10 +43,11 @@ namespace Lannovia.Gartetec.Site.Tests{
 		[Fact]
 		public void UpdateOverwritesTheSite(){
 			int siteId = Create("Update", "UpdateState", "UpdateCity");
-			Assert.True(spot.Update(siteId, "bob", new DateTime(2026, 3, 4), 7, "shop", "Updated", "", "2 Side St", 3, 6, 0, "UpdateState", "UpdateCity"));
+			Assert.True(spot.Update(siteId, "bob", new DateTime(2026, 3, 4), 7, "shop", "Updated", new string('d', 256), "2 Side St", 3, 6, 0, "UpdateState", "UpdateCity"));
 			DataRow site = spot.Retrieve(siteId);
 			Assert.Equal("Updated", site["siteName"]);
 			Assert.Equal(3, site["siteLevel"]);
+			Assert.Equal(new string('d', 256), site["description"]);
 		}
 
 		[Fact]
