@@ -80,8 +80,7 @@ namespace Lannovia.Gartetec.Site.Data{
 				// With no site of that name there is no row, and reading column 0 then throws
 				// rather than returning a sentinel id.
 				dr.Read();
-				int siteId = (int)dr.GetValue(0); 
-				return siteId;
+				return (int)dr.GetValue(0);
 			}
 		}
 
